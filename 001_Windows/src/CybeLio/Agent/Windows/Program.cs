@@ -41,3 +41,55 @@ internal sealed record TransportOfferPayload(
     string SessionToken,
     DateTime Utc,
     string CertificateSha256);
+
+internal static class Program
+{
+    private const string StateName = "default";
+
+    internal static async Task<int> Main(string[] args)
+    {
+        AgentDiagnostics.Install();
+        var settings = AgentSettings.Load();
+        var store = new AgentStateStore(StateName);
+        try
+        {
+            switch (args)
+            {
+                case []:
+                    var state = store.Load();
+                    Console.WriteLine(state is null ? "Agente no aprovisionado todavía." : $"DeviceId: {state.DeviceId}");
+                    Console.WriteLine($"ApiBaseUrl: {settings.ApiBaseUrl}");
+                    return 0;
+                case ["inspect-key"]:
+                    Console.WriteLine(AgentIdentityKey.InspectKeyContext(StateName));
+                    return 0;
+                case ["public-key"]:
+                    Console.WriteLine(AgentIdentityKey.GetOrCreatePublicKey(StateName));
+                    return 0;
+                case ["verify-key"]:
+                    bool verified = AgentIdentityKey.VerifyLocalChallenge(StateName);
+                    Console.WriteLine(verified ? "Clave local verificada." : "La firma de la clave local no se pudo verificar.");
+                    return verified ? 0 : 1;
+                case ["prepare-recovery-key"]:
+                    Console.WriteLine(AgentIdentityKey.PrepareRecoveryKey(StateName));
+                    return 0;
+                case ["quick-connect", var request, var challenge, var nonceBase64]:
+                    var identity = store.Load() ?? throw new InvalidOperationException("Agente no aprovisionado: no hay estado guardado.");
+                    Guid requestId = Guid.Parse(request), challengeId = Guid.Parse(challenge);
+                    bool? answer = await QuickConnectConsentWindow.RequestDecisionAsync(requestId, Environment.MachineName);
+                    if (answer is null) throw new OperationCanceledException("Ventana cerrada sin respuesta. No se firma ninguna decisión.");
+                    var decision = QuickConnectConsentSigner.SignExplicitDecision(StateName, challengeId, requestId, identity.DeviceId, identity.InstallationId, identity.TenantId, nonceBase64, answer.Value);
+                    Console.WriteLine(JsonSerializer.Serialize(decision));
+                    return 0;
+                default:
+                    Console.Error.WriteLine("Uso: CybeLio.Agent.Windows [inspect-key | public-key | verify-key | prepare-recovery-key | quick-connect REQUEST_ID CHALLENGE_ID NONCE_BASE64]");
+                    return 2;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 1;
+        }
+    }
+}
