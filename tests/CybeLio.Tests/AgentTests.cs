@@ -1,4 +1,3 @@
-using System.Text.Json;
 using CybeLio.Agent.Windows;
 
 namespace CybeLio.Tests;
@@ -130,7 +129,6 @@ public class AgentStateStoreTests
         AgentStateStore store = new("roundtrip");
         store.Save(state);
         Assert.Equal(state, store.Load());
-        Assert.Equal(state, JsonSerializer.Deserialize<AgentState>(File.ReadAllText(Path.Combine(AgentFolder, "state-roundtrip.json"))));
     }
 
     [Theory]

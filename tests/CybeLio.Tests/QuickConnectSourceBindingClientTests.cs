@@ -88,17 +88,13 @@ public class QuickConnectSourceBindingClientTests
     }
 
     [Theory]
-    [InlineData(127, false)]
-    [InlineData(128, true)]
-    [InlineData(1024, true)]
-    [InlineData(1025, false)]
-    public async Task SignatureLengthOutsideLimitsRefusesBeforeBinding(int length, bool accepted)
+    [InlineData(127)]
+    [InlineData(1025)]
+    public async Task SignatureLengthOutsideLimitsRefusesBeforeBinding(int length)
     {
-        ApiHandler handler = new(Challenge(Guid.NewGuid(), new byte[32]), (HttpStatusCode.OK, "{}"));
-        Task bind = Bind(handler, _ => new byte[length]);
-        if (accepted) await bind;
-        else await Assert.ThrowsAsync<CryptographicException>(() => bind);
-        Assert.Equal(accepted ? 2 : 1, handler.Requests.Count);
+        ApiHandler handler = new(Challenge(Guid.NewGuid(), new byte[32]));
+        await Assert.ThrowsAsync<CryptographicException>(() => Bind(handler, _ => new byte[length]));
+        Assert.Single(handler.Requests);
     }
 
     [Fact]

@@ -49,10 +49,10 @@ internal static class Program
     internal static async Task<int> Main(string[] args)
     {
         AgentDiagnostics.Install();
-        var settings = AgentSettings.Load();
-        var store = new AgentStateStore(StateName);
         try
         {
+            var settings = AgentSettings.Load();
+            var store = new AgentStateStore(StateName);
             switch (args)
             {
                 case []:
