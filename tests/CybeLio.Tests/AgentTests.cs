@@ -7,7 +7,8 @@ public class AgentStartTests
     [Fact]
     public void StatusTellsWhetherTheAgentIsProvisioned()
     {
-        File.Delete(Path.Combine(TestEnvironment.DataFolder, "CybeLio", "Agent", "state.json"));
+        string stateFile = Path.Combine(TestEnvironment.DataFolder, "CybeLio", "Agent", "state.json");
+        File.Delete(stateFile);
         var (code, output, _) = TestEnvironment.RunAgent();
         Assert.Equal(0, code);
         Assert.Contains("no aprovisionado", output);
@@ -23,7 +24,7 @@ public class AgentStartTests
         }
         finally
         {
-            File.Delete(Path.Combine(TestEnvironment.DataFolder, "CybeLio", "Agent", "state.json"));
+            File.Delete(stateFile);
         }
     }
 
