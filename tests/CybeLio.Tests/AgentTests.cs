@@ -77,9 +77,9 @@ public class AgentDiagnosticsTests
     public void MatchingLinesAreReplacedWhole(string line, string logged)
     {
         Console.WriteLine(line);
-        string last = ReadLog().TrimEnd().Split('\n')[^1];
-        Assert.EndsWith(" " + logged, last);
-        Assert.DoesNotContain(line, ReadLog());
+        string log = ReadLog();
+        Assert.EndsWith(" " + logged, log.TrimEnd().Split('\n')[^1]);
+        Assert.DoesNotContain(line, log);
     }
 }
 
@@ -137,11 +137,12 @@ public class AgentStateStoreTests
     [InlineData("a/b", "state-ab.json")]
     public void NamesMapToSanitisedFiles(string name, string file)
     {
-        File.Delete(Path.Combine(AgentFolder, file));
+        string path = Path.Combine(AgentFolder, file);
+        File.Delete(path);
         AgentStateStore store = new(name);
         Assert.Null(store.Load());
         store.Save(new AgentState(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()));
-        Assert.True(File.Exists(Path.Combine(AgentFolder, file)));
-        File.Delete(Path.Combine(AgentFolder, file));
+        Assert.True(File.Exists(path));
+        File.Delete(path);
     }
 }
