@@ -72,10 +72,10 @@ internal sealed class RelayWebSocketStream: Stream
     /// <summary>
     /// Synchronous calls block on the async path.
     /// </summary>
-    public override int Read(byte[] b,int o,int c)=>ReadAsync(b.AsMemory(o,c)).AsTask().GetAwaiter().GetResult();
-    public override void Write(byte[] b,int o,int c)=>WriteAsync(b.AsMemory(o,c)).AsTask().GetAwaiter().GetResult();
-    public override Task<int> ReadAsync(byte[] b,int o,int c,CancellationToken ct)=>ReadAsync(b.AsMemory(o,c),ct).AsTask();
-    public override Task WriteAsync(byte[] b,int o,int c,CancellationToken ct)=>WriteAsync(b.AsMemory(o,c),ct).AsTask();
+    public override int Read(byte[] buffer,int offset,int count)=>ReadAsync(buffer.AsMemory(offset,count)).AsTask().GetAwaiter().GetResult();
+    public override void Write(byte[] buffer,int offset,int count)=>WriteAsync(buffer.AsMemory(offset,count)).AsTask().GetAwaiter().GetResult();
+    public override Task<int> ReadAsync(byte[] buffer,int offset,int count,CancellationToken cancellationToken)=>ReadAsync(buffer.AsMemory(offset,count),cancellationToken).AsTask();
+    public override Task WriteAsync(byte[] buffer,int offset,int count,CancellationToken cancellationToken)=>WriteAsync(buffer.AsMemory(offset,count),cancellationToken).AsTask();
     public override long Seek(long offset,SeekOrigin origin)=>throw new NotSupportedException(); public override void SetLength(long value)=>throw new NotSupportedException();
     /// <summary>
     /// Disposing the stream also disposes the socket it was given.
