@@ -18,13 +18,13 @@ internal sealed class AgentStateStore
     /// Returns null when no state has been saved yet.
     /// </summary>
     public AgentState? Load() => File.Exists(file) ? JsonSerializer.Deserialize<AgentState>(File.ReadAllText(file), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) : null;
-    public void Save(AgentState s)
+    public void Save(AgentState state)
     {
         // Writing to a temp file and then replacing the target means a crash mid-write leaves the
         // previous state intact.
         var tmp = file + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(tmp, file, true);
     }
-    private static string Sanitize(string s) => new(s.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_').ToArray());
+    private static string Sanitize(string name) => new(name.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_').ToArray());
 }
