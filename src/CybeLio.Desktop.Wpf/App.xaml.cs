@@ -1,8 +1,5 @@
-namespace CybeLio.Desktop.Wpf {
-    
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : System.Windows.Application {
-    }
+namespace CybeLio.Desktop.Wpf;
+
+public partial class App : System.Windows.Application
+{
 }
